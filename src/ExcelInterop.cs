@@ -14,6 +14,59 @@ namespace Office.interop.console
         private string commandId = null;
 
         /// <summary>
+        /// "open" shows the workbook in a new Excel, or in the target command's Excel, and listens
+        /// to its events; a repeated request of the same command opens nothing again. "export"
+        /// writes a PDF or XPS copy through a hidden Excel of its own.
+        /// </summary>
+        public void HandleMessage(ConsoleData data)
+        {
+            MessageOptions options = data.options;
+            if (options.command == "open")
+            {
+                if (commandId != data.commandId)
+                {
+                    Application excelApp = data.officeApp as Application;
+                    if (excelApp == null)
+                    {
+                        excelApp = new Application();
+                        excelApp.WorkbookBeforeSave += ExcelApp_WorkbookBeforeSave;
+                        excelApp.WorkbookBeforeClose += ExcelApp_WorkbookBeforeClose;
+                    }
+                    excelApp.Workbooks.Open(options.sourcePath);
+                    excelApp.Visible = true;
+                    InteropHelper.SetWindowToTopmost(excelApp.Hwnd);
+                    commandId = data.commandId;
+                    Program.SetOfficeApp(excelApp, commandId);
+                }
+                if (options.listenEvent == null)
+                {
+                    Program.SendMessageToAppAsync(Program.OK_MESSAGE, data.commandId, !options.keepUntilClose);
+                }
+            }
+            else if (options.command == "export")
+            {
+                Application excelApp = new Application();
+                try
+                {
+                    Workbook workbook = excelApp.Workbooks.Open(options.sourcePath);
+                    workbook.ExportAsFixedFormat(options.exportTo == "xps" ? XlFixedFormatType.xlTypeXPS : XlFixedFormatType.xlTypePDF, options.exportToPath);
+                    workbook.Close(false);
+                    InteropHelper.Release(workbook);
+                }
+                finally
+                {
+                    excelApp.Quit();
+                    InteropHelper.Release(excelApp);
+                }
+                Program.SendMessageToAppAsync(Program.OK_MESSAGE, data.commandId, true);
+            }
+            else
+            {
+                throw new System.Exception("Not supported Excel call");
+            }
+        }
+
+        /// <summary>
         /// Resolves the process owning the Excel main window, so the process can be addressed by
         /// id.
         /// </summary>

@@ -106,11 +106,11 @@ namespace Office.interop.console
             //  Some biolerplate to react to close window event
             SetConsoleCtrlHandler(new HandlerRoutine(ConsoleCtrlCheck), true);
             //  Start a background thread for connecting to UWP app
-            appServiceExit = new AutoResetEvent(false);
+            AutoResetEvent exitSignal = appServiceExit = new AutoResetEvent(false);
             InitializeAppServiceConnection();
             // Released by Exit, from the "exit" console command or when the service connection
-            // closes.
-            appServiceExit.WaitOne();
+            // closes; Exit clears the field, so the wait holds its own reference.
+            exitSignal.WaitOne();
 
         }
 
@@ -474,7 +474,7 @@ namespace Office.interop.console
         /// Each request can be answered once, so an event goes out only while a request is waiting;
         /// close and error are kept for the next request, save and other events are dropped.
         /// </summary>
-        public static async Task SendEventToAppAsync(object officeApp, string commandId, String eventName, String path, String error)
+        public static async Task SendEventToAppAsync(object officeApp, string commandId, String eventName, String path, String error = null)
         {
             ValueSet eventSet = new ValueSet();
             eventSet.Add("Response", EVENT_MESSAGE);
