@@ -279,7 +279,6 @@ namespace Office.interop.console
                             {
                                 AssertOfficeApp("Word");
                                 data.GetWordHandler().HandleMessage(data);
-                                UpdateData(data);
                             }
                             catch (System.Exception ex)
                             {
@@ -292,7 +291,6 @@ namespace Office.interop.console
                             {
                                 AssertOfficeApp("PowerPoint");
                                 data.GetPowerPointHandler().HandleMessage(data);
-                                UpdateData(data);
                             }
                             catch (Exception ex)
                             {
@@ -305,7 +303,6 @@ namespace Office.interop.console
                             {
                                 AssertOfficeApp("Excel");
                                 data.GetExcelHandler().HandleMessage(data);
-                                UpdateData(data);
                             }
                             catch (Exception ex)
                             {
