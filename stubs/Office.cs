@@ -69,20 +69,6 @@ namespace OfficeStandIn
             File.WriteAllBytes(path, content);
         }
     }
-
-    public class OfficeFiles<TFile> where TFile : OfficeFile
-    {
-        protected readonly OfficeApplication owner;
-
-        internal OfficeFiles(OfficeApplication owner)
-        {
-            this.owner = owner;
-        }
-
-        public int Count => owner.Files.Count;
-
-        public TFile this[int index] => (TFile)owner.Files[index - 1];
-    }
 }
 
 namespace Microsoft.Office.Core
@@ -150,15 +136,18 @@ namespace Microsoft.Office.Interop.Word
         }
     }
 
-    public class Documents : OfficeFiles<Document>
+    public class Documents
     {
-        internal Documents(Application owner) : base(owner)
+        private readonly Application owner;
+
+        internal Documents(Application owner)
         {
+            this.owner = owner;
         }
 
         public Document Open(string FileName)
         {
-            return new Document((Application)owner, FileName);
+            return new Document(owner, FileName);
         }
     }
 
@@ -224,15 +213,18 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class Workbooks : OfficeFiles<Workbook>
+    public class Workbooks
     {
-        internal Workbooks(Application owner) : base(owner)
+        private readonly Application owner;
+
+        internal Workbooks(Application owner)
         {
+            this.owner = owner;
         }
 
         public Workbook Open(string Filename)
         {
-            return new Workbook((Application)owner, Filename);
+            return new Workbook(owner, Filename);
         }
     }
 
@@ -299,16 +291,19 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
     }
 
-    public class Presentations : OfficeFiles<Presentation>
+    public class Presentations
     {
-        internal Presentations(Application owner) : base(owner)
+        private readonly Application owner;
+
+        internal Presentations(Application owner)
         {
+            this.owner = owner;
         }
 
         // There are no windows here: WithWindow changes nothing.
         public Presentation Open(string FileName, MsoTriState WithWindow = MsoTriState.msoTrue)
         {
-            return new Presentation((Application)owner, FileName);
+            return new Presentation(owner, FileName);
         }
     }
 
