@@ -78,13 +78,14 @@ namespace Office.interop.console
         }
 
         /// <summary>
-        /// A save to any path other than the opened source path is cancelled and reported as an
-        /// error, so the caller only ever receives saves of the document it sent.
+        /// A Save As (its dialog picks the path after this event) or a save to any path other than
+        /// the opened source path is cancelled and reported as an error, so the caller only ever
+        /// receives saves of the document it sent.
         /// </summary>
         private void ExcelApp_WorkbookBeforeSave(Microsoft.Office.Interop.Excel.Workbook Wb, bool SaveAsUI, ref bool Cancel)
         {
             string originalDocument = Program.GetData(commandId).options.sourcePath;
-            if (originalDocument != Wb.FullName)
+            if (SaveAsUI || originalDocument != Wb.FullName)
             {
                 Cancel = true;
                 Program.SendEventToAppAsync(Wb.Application, commandId, "error", null, Program.DOCUMENT_PATH_CHANGED_ERROR);

@@ -17,6 +17,8 @@ namespace Office.interop.console
 
         private static AppServiceConnection connection = null;
         private static AutoResetEvent appServiceExit;
+        // Native code keeps only a pointer to the console handler, so the delegate is held here.
+        private static HandlerRoutine consoleCtrlHandler = new HandlerRoutine(ConsoleCtrlCheck);
 
         // Office related
         private static List<string> officeApplications = new List<string>();
@@ -104,7 +106,7 @@ namespace Office.interop.console
             }
 
             //  Some biolerplate to react to close window event
-            SetConsoleCtrlHandler(new HandlerRoutine(ConsoleCtrlCheck), true);
+            SetConsoleCtrlHandler(consoleCtrlHandler, true);
             //  Start a background thread for connecting to UWP app
             AutoResetEvent exitSignal = appServiceExit = new AutoResetEvent(false);
             InitializeAppServiceConnection();
@@ -121,8 +123,8 @@ namespace Office.interop.console
         }
 
         /// <summary>
-        /// async void: exceptions from OpenAsync are not observed by Main. The returned status is
-        /// not checked, so the banner prints even if the connection failed.
+        /// async void: exceptions from OpenAsync are not observed by Main. If the connection
+        /// fails, no close event can come, so the program ends without its banner.
         /// </summary>
         private static async void InitializeAppServiceConnection()
         {
@@ -134,6 +136,11 @@ namespace Office.interop.console
             connection.RequestReceived += Connection_RequestReceived;
             connection.ServiceClosed += Connection_ServiceClosed;
             AppServiceConnectionStatus status = await connection.OpenAsync();
+            if (status != AppServiceConnectionStatus.Success)
+            {
+                Exit();
+                return;
+            }
 
             // Start instructions print to console window
             Console.WriteLine("\r\n");
@@ -246,8 +253,8 @@ namespace Office.interop.console
                     hasTarget = SetTargetOfficeApp(data, options.targetCommandId);
                 }
                 UpdateData(data);
-                // A close recorded while no request was waiting is delivered in reply to this
-                // request instead of running the command.
+                // A close or error recorded while no request was waiting is delivered in reply to
+                // this request instead of running the command.
                 closeInProgress = IsCloseEventPending(data);
             }
 
@@ -422,14 +429,11 @@ namespace Office.interop.console
         }
 
         /// <summary>
-        /// Remove then add rather than overwrite; between the two a concurrent GetData for this id
-        /// returns null.
+        /// Overwritten in one step, so a concurrent GetData for this id never misses the entry.
         /// </summary>
         public static ConsoleData UpdateData(ConsoleData data)
         {
-            ConsoleData deleted = null;
-            messagingData.TryRemove(data.commandId, out deleted);
-            messagingData.TryAdd(data.commandId, data);
+            messagingData[data.commandId] = data;
             return data;
         }
 
@@ -459,7 +463,9 @@ namespace Office.interop.console
             {
                 object setObject = null;
                 data.pendingCloseResponse.TryGetValue("Event", out setObject);
-                if (setObject != null && setObject.ToString() == "close")
+                // A pending error takes the request only where the command listens, since only
+                // listeners are sent what is pending.
+                if (setObject != null && (setObject.ToString() == "close" || (setObject.ToString() == "error" && data.eventName != null)))
                 {
                     return true;
                 }

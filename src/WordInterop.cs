@@ -54,9 +54,10 @@ namespace Office.interop.console {
     }
 
     void WordApp_DocumentBeforeSave(Word.Document Doc, ref bool SaveAsUI, ref bool Cancel) {
-      // A save whose target differs from the original source path is cancelled, so Save As to
-      // another location never writes; the host gets a path-changed error instead of a save event.
-      if (Program.GetData(commandId).options.sourcePath != Doc.FullName) {
+      // A Save As (its dialog picks the target after this event, while FullName is still the old
+      // name) or a save whose target differs from the original source path is cancelled, so it
+      // never writes; the host gets a path-changed error instead of a save event.
+      if (SaveAsUI || Program.GetData(commandId).options.sourcePath != Doc.FullName) {
         Cancel = true;
         Program.SendEventToAppAsync(Doc.Application, commandId, "error", null, Program.DOCUMENT_PATH_CHANGED_ERROR);
       } else {

@@ -3,8 +3,9 @@
 // and those a person at the Office window uses (save, save-as and close a document). An application
 // holds its open documents. Opening a missing file fails with a COMException. Save, save-as and
 // close raise the application's before-save and before-close events with the document's current
-// full name, and a cancel is honoured. An export writes a copy of the document's bytes: nothing is
-// rendered. There are no windows: a window handle is a number of this process.
+// full name (save-as is a person's Save As, through its dialog), and a cancel is honoured. An
+// export writes a copy of the document's bytes: nothing is rendered. There are no windows: a
+// window handle is a number of this process.
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -18,7 +19,7 @@ namespace OfficeStandIn
         internal readonly int WindowHandle = Interlocked.Increment(ref lastWindowHandle);
         internal readonly List<OfficeFile> Files = new List<OfficeFile>();
 
-        internal abstract bool IsSaveCancelled(OfficeFile file);
+        internal abstract bool IsSaveCancelled(OfficeFile file, bool saveAsUI);
         internal abstract bool IsCloseCancelled(OfficeFile file);
 
         // The application ends; files still open are closed unsaved.
@@ -45,12 +46,12 @@ namespace OfficeStandIn
 
         public void Save()
         {
-            if (!owner.IsSaveCancelled(this)) File.WriteAllBytes(FullName, content);
+            if (!owner.IsSaveCancelled(this, false)) File.WriteAllBytes(FullName, content);
         }
 
         public void SaveAs(string FileName)
         {
-            if (owner.IsSaveCancelled(this))
+            if (owner.IsSaveCancelled(this, true))
             {
                 return;
             }
@@ -111,9 +112,9 @@ namespace Microsoft.Office.Interop.Word
             Documents = new Documents(this);
         }
 
-        internal override bool IsSaveCancelled(OfficeFile file)
+        internal override bool IsSaveCancelled(OfficeFile file, bool saveAsUI)
         {
-            bool saveAsUI = false, cancel = false;
+            bool cancel = false;
             DocumentBeforeSave?.Invoke((Document)file, ref saveAsUI, ref cancel);
             return cancel;
         }
@@ -198,10 +199,10 @@ namespace Microsoft.Office.Interop.Excel
             Workbooks = new Workbooks(this);
         }
 
-        internal override bool IsSaveCancelled(OfficeFile file)
+        internal override bool IsSaveCancelled(OfficeFile file, bool saveAsUI)
         {
             bool cancel = false;
-            WorkbookBeforeSave?.Invoke((Workbook)file, false, ref cancel);
+            WorkbookBeforeSave?.Invoke((Workbook)file, saveAsUI, ref cancel);
             return cancel;
         }
 
@@ -276,7 +277,8 @@ namespace Microsoft.Office.Interop.PowerPoint
             Presentations = new Presentations(this);
         }
 
-        internal override bool IsSaveCancelled(OfficeFile file)
+        // The event has no Save As flag.
+        internal override bool IsSaveCancelled(OfficeFile file, bool saveAsUI)
         {
             bool cancel = false;
             PresentationBeforeSave?.Invoke((Presentation)file, ref cancel);

@@ -54,11 +54,15 @@ namespace Office.interop.console.Tests
             Open(run, application, "1", path);
             OfficeFile document = ProgramRun.Document("1");
             document.SaveAs(elsewhere);
-            AssertEvent(run.Reply(), "save", path);
-            File.Delete(elsewhere);
-
-            Open(run, application, "1", path);
-            document.Save();
+            if (application == "PowerPoint")
+            {
+                // Its before-save event tells no Save As apart: only the next save, under the new
+                // name, is cancelled.
+                AssertEvent(run.Reply(), "save", path);
+                File.Delete(elsewhere);
+                Open(run, application, "1", path);
+                document.Save();
+            }
             Dictionary<string, string> reply = run.Reply();
             Assert.Equal(("EVENT", "error", "DOCUMENT_PATH_CHANGED_ERROR"), (reply["Response"], reply["Event"], reply["Error"]));
             Assert.False(File.Exists(elsewhere));
