@@ -261,7 +261,6 @@ namespace Office.interop.console
             // Assign OK by default; errors from handling replace it
             String response = OK_MESSAGE;
             bool isError = false;
-            bool isSpecial = false;
             if (!closeInProgress)
             {
                 if (hasTarget)
