@@ -33,14 +33,14 @@ namespace Office.interop.console
         /// Returns null when the set is null, the key is missing, or reading fails; every exception
         /// is swallowed.
         /// </summary>
-        public static string GetStringValue(string value, ValueSet set)
+        public static string GetStringValue(string key, ValueSet set)
         {   
             try
             {
-                if (set != null && set.ContainsKey(value))
+                if (set != null && set.ContainsKey(key))
                 {
                     object setObject;
-                    if (set.TryGetValue(value, out setObject))
+                    if (set.TryGetValue(key, out setObject))
                     {
                         return setObject.ToString();
                     }
@@ -57,14 +57,14 @@ namespace Office.interop.console
         /// Returns false for a missing key and also for any value Boolean.Parse rejects, so false
         /// and "unreadable" cannot be told apart.
         /// </summary>
-        public static bool GetBooleanValue(string value, ValueSet set)
+        public static bool GetBooleanValue(string key, ValueSet set)
         {
             try
             {
-                if (set != null && set.ContainsKey(value))
+                if (set != null && set.ContainsKey(key))
                 {
                     object setObject;
-                    if (set.TryGetValue(value, out setObject))
+                    if (set.TryGetValue(key, out setObject))
                     {
                         return Boolean.Parse(setObject.ToString());
                     }
