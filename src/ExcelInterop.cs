@@ -82,7 +82,7 @@ namespace Office.interop.console
         /// the opened source path is cancelled and reported as an error, so the caller only ever
         /// receives saves of the document it sent.
         /// </summary>
-        private void ExcelApp_WorkbookBeforeSave(Microsoft.Office.Interop.Excel.Workbook Wb, bool SaveAsUI, ref bool Cancel)
+        private void ExcelApp_WorkbookBeforeSave(Workbook Wb, bool SaveAsUI, ref bool Cancel)
         {
             string originalDocument = Program.GetData(commandId).options.sourcePath;
             if (SaveAsUI || originalDocument != Wb.FullName)

@@ -82,7 +82,7 @@ namespace Office.interop.console
             {
                 // Loops until the runtime wrapper's reference count reaches zero so the Office
                 // process is not kept alive; failures are ignored.
-                while (System.Runtime.InteropServices.Marshal.ReleaseComObject(o) > 0) { }
+                while (Marshal.ReleaseComObject(o) > 0) { }
             }
             catch (Exception) { }
         }

@@ -69,7 +69,7 @@ namespace Office.interop.console
         /// <summary>
         /// Maps the PowerPoint main window handle to its owning process id.
         /// </summary>
-        private Process GetPptProcess(Microsoft.Office.Interop.PowerPoint.Application pptApp)
+        private Process GetPptProcess(Application pptApp)
         {
             int id;
             GetWindowThreadProcessId(pptApp.HWND, out id);

@@ -162,7 +162,7 @@ namespace Office.interop.console
                     officeApplications.Add("Excel");
                 if (Type.GetTypeFromProgID("PowerPoint.Application", false) != null)
                     officeApplications.Add("PowerPoint");
-            } catch (System.Exception ex)
+            } catch (Exception ex)
             {
                 // A failure part-way leaves no app listed, so every Office command then reports
                 // OFFICE_NOT_AVAILABLE_ERROR.
@@ -274,7 +274,7 @@ namespace Office.interop.console
                             {
                                 HandleConsoleMessage(options, args);
                             }
-                            catch (System.Exception ex)
+                            catch (Exception ex)
                             {
                                 response = ex.Message;
                                 isError = true;
@@ -286,7 +286,7 @@ namespace Office.interop.console
                                 AssertOfficeApp("Word");
                                 data.GetWordHandler().HandleMessage(data);
                             }
-                            catch (System.Exception ex)
+                            catch (Exception ex)
                             {
                                 response = ex.Message;
                                 isError = true;
@@ -557,10 +557,10 @@ namespace Office.interop.console
         /// </summary>
         public static string GetTmpPathFromPath(string path)
         {
-            var dirPath = System.IO.Path.GetDirectoryName(path);
-            var extension = System.IO.Path.GetExtension(path);
-            var filename = System.Guid.NewGuid().ToString() + extension;
-            return System.IO.Path.Combine(dirPath, filename);
+            var dirPath = Path.GetDirectoryName(path);
+            var extension = Path.GetExtension(path);
+            var filename = Guid.NewGuid().ToString() + extension;
+            return Path.Combine(dirPath, filename);
         }
 
     }
