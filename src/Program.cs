@@ -31,7 +31,7 @@ namespace Office.interop.console
         /*
          * A ConcurrentDictionary that stores values for every command. Commands are idenfied with
          * unique key. Command key is send from the client application to console application and 
-         * back to the client. KerpUntilClose value defines is it done immediately or is it waiting
+         * back to the client. KeepUntilClose value defines is it done immediately or is it waiting
          * filled variables to complete the sequence. Stored variables
          * -defers the process until queue is in current order
          * -stores the deferral and request objects for sending responses
